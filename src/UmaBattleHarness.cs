@@ -8,6 +8,7 @@ using UnityEngine;
 using HarmonyLib;
 using BepInEx;
 using Landfall.TABS;
+using GameState = Landfall.TABS.GameState;
 
 internal sealed class PhysicalRigPilot {
     static bool enabled, claimed;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 internal static class UmaQualityDiagnostics {
     private static int frame = -1, active, peak, frames, grips, improved, feet, collisions;
