@@ -1,27 +1,42 @@
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
+using Landfall.TABS;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
 /// Boots the plug-in once per process, as the loader does, on the test output folder after writing the sample
-/// plug-in files there (that folder is the sample folder the README's start command uses).
+/// plug-in files there (that folder is the sample folder the README's start command uses). The folder also gets
+/// the physics pilot opt-in and a render reference bundle whose probe marker registration writes.
 /// </summary>
 public sealed class PluginFixture
 {
     public static readonly string Root = Path.GetDirectoryName(typeof(UmaChibiPlugin).Assembly.Location);
+    public const string Reference = "assets/shaders/minicharabody.shader\tGallop/3D/Chara/MiniCharaBody\nassets/shaders/minicharaeye.shader\tGallop/3D/Chara/MiniCharaEye\n";
     public readonly UmaChibiPlugin Plugin;
 
     public PluginFixture()
     {
         SampleFiles.WriteSample(Root);
+        File.WriteAllText(Path.Combine(Root, "physics_fit_pilot.enable"), "");
+        File.WriteAllText(Path.Combine(Root, "render_reference.unity3d"), Reference);
+        File.Delete(Path.Combine(Root, "official_shader_probe.result.txt"));
         Plugin = Chainloader.LoadPlugins(Root).OfType<UmaChibiPlugin>().Single();
         Frames(2);
     }
 
     public static void Frames(int count, float dt = 1f / 60f) { for (int i = 0; i < count; i++) Engine.Frame(dt); }
     public static bool Logged(string text) { lock (Debug.Lines) return Debug.Lines.Any(l => l.Contains(text)); }
+
+    /// <summary>Places a unit of the blueprint whose entity name is given (a clone's name or a base unit's key).</summary>
+    public static Unit Spawn(string name, Vector3 at)
+    {
+        var blueprint = ContentDatabase.Instance().LandfallContentDatabase.GetUnitBlueprints().First(b => b.Entity.Name == name);
+        Unit unit = null;
+        blueprint.Spawn(at, Quaternion.identity, 0, ref unit, 1f, true, false, 0, false);
+        return unit;
+    }
 }
 
 [CollectionDefinition("Plugin")]

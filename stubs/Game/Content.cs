@@ -116,12 +116,13 @@ namespace Landfall.TABS.GameState
         GameState m_gameState = GameState.PlacementState;
         public GameState GameState { get { return m_gameState; } }
         internal bool InPlacement { get { return m_gameState == GameState.PlacementState; } }
-        // stand-in only: the host's way to start the battle; every live unit's bodies and held weapons turn dynamic.
+        // stand-in only: the host's way to start the battle; the bodies and held weapons of every live unit this
+        // manager runs turn dynamic.
         public void EnterBattle()
         {
             m_gameState = GameState.BattleState;
             foreach (Unit unit in FindObjectsOfType<Unit>())
-                foreach (Rigidbody body in unit.GetComponentsInChildren<Rigidbody>(true)) body.isKinematic = false;
+                if (unit.data != null && unit.data.Manager == this) foreach (Rigidbody body in unit.GetComponentsInChildren<Rigidbody>(true)) body.isKinematic = false;
         }
     }
 }
@@ -131,14 +132,19 @@ namespace DM
     public static class Localizer
     {
         public enum Language { English, Japanese }
-        static readonly Dictionary<string, string> english = new Dictionary<string, string>
+        /// <summary>A language's table: the indexer gives null for a key it lacks.</summary>
+        public sealed class Table : Dictionary<string, string>
+        {
+            public new string this[string key] { get { return TryGetValue(key, out var v) ? v : null; } }
+        }
+        static readonly Table english = new Table
         {
             { "UNIT_BOXER", "Boxer" }, { "UNIT_SQUIRE", "Squire" }, { "UNIT_KNIGHT", "Knight" }, { "UNIT_ARCHER", "Archer" },
             { "UNIT_PEASANT", "Peasant" }, { "FACTION_MEDIEVAL", "Medieval" }, { "FACTION_LEGACY", "Legacy" }
         };
-        public static Dictionary<string, string> GetLanguage(Language language)
+        public static Table GetLanguage(Language language)
         {
-            return language == Language.English ? english : new Dictionary<string, string>();
+            return language == Language.English ? english : new Table();
         }
     }
 }

@@ -86,6 +86,7 @@ namespace Landfall.TABS
         public bool isGrounded;
         public Vector3 groundNormal, groundPosition;
         GameStateManager m_gameStateManager;
+        internal GameStateManager Manager { get { return m_gameStateManager; } }
         internal void Ground(GameStateManager manager, Vector3 feet)
         {
             m_gameStateManager = manager; baseHeight = 1f; isGrounded = true; groundNormal = Vector3.up; groundPosition = feet;
