@@ -1,0 +1,136 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Landfall.TABS;
+using UnityEngine;
+using Xunit;
+
+[Collection("Plugin")]
+public sealed class VisualTests
+{
+    public VisualTests(PluginFixture fixture) { }
+
+    static T Field<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o); }
+    static Unit Spawn(int i, string name = "Tokai Teio") { return PluginFixture.Spawn(name, new Vector3(80 + 4 * i, 0, 0)); }
+    static UnitBlueprint Blueprint(string name) { return ContentDatabase.Instance().LandfallContentDatabase.GetUnitBlueprints().First(b => b.Entity.Name == name); }
+    static Renderer Native(Unit u) { return u.transform.Find("Rigidbodies/Mesh/Armature/TabsUnit").GetComponent<Renderer>(); }
+    static Transform Node(Unit u, string suffix) { return u.transform.Find("UmaChibiVisual").GetComponentsInChildren<Transform>(true).Single(t => t.name.EndsWith(suffix)); }
+    static int LogMark() { lock (Debug.Lines) return Debug.Lines.Count; }
+    static bool LoggedSince(int mark, string text) { lock (Debug.Lines) return Debug.Lines.Skip(mark).Any(l => l.Contains(text)); }
+    static void Drop(params Object[] objects) { foreach (var o in objects) Object.Destroy(o); PluginFixture.Frames(1); }
+
+    [Fact]
+    public void SpawnHookBindsModelHidesNativeBodyAndModelFollowsNativeBone()
+    {
+        int mark = LogMark();
+        Unit u = Spawn(0);
+        Assert.NotNull(u.GetComponent<UmaVisualDriver>());
+        Assert.True(u.transform.Find("UmaChibiVisual").gameObject.activeInHierarchy);
+        Assert.False(Native(u).enabled);
+        Assert.True(Native(u).forceRenderingOff);
+        Assert.True(LoggedSince(mark, "UMA_VISUAL_BOUND Tokai Teio immediate=True"));
+
+        PluginFixture.Frames(1);
+        Transform arm = u.transform.Find("Rigidbodies/Skeleton/Hip/Chest/Arm_L"), node = Node(u, "_Arm_L");
+        Quaternion armBefore = arm.rotation, nodeBefore = node.rotation;
+        arm.rotation = Quaternion.AngleAxis(40f, Vector3.forward) * arm.rotation;
+        PluginFixture.Frames(3);
+        Quaternion armDelta = arm.rotation * Quaternion.Inverse(armBefore), nodeDelta = node.rotation * Quaternion.Inverse(nodeBefore);
+        Assert.InRange(Quaternion.Angle(nodeBefore, node.rotation), 30f, 50f);
+        Assert.True(Quaternion.Angle(armDelta, nodeDelta) < 5f, "model arm delta off by " + Quaternion.Angle(armDelta, nodeDelta));
+        Drop(u.gameObject);
+    }
+
+    [Fact]
+    public void UnitMissedByHookIsBoundByHalfSecondScan()
+    {
+        int mark = LogMark();
+        Unit u = Spawn(1, "UNIT_BOXER");
+        u.unitBlueprint = Blueprint("Tokai Teio");
+        PluginFixture.Frames(1);
+        Assert.Null(u.GetComponent<UmaVisualDriver>());
+        PluginFixture.Frames(36);
+        Assert.NotNull(u.GetComponent<UmaVisualDriver>());
+        Assert.False(Native(u).enabled);
+        Assert.True(LoggedSince(mark, "UMA_VISUAL_BOUND Tokai Teio immediate=False"));
+        Drop(u.gameObject);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void DisabledOrReusedUnitGetsNativeBodyBackAndLosesModel(bool reuse)
+    {
+        Unit u = Spawn(reuse ? 3 : 2);
+        PluginFixture.Frames(1);
+        GameObject visual = u.transform.Find("UmaChibiVisual").gameObject;
+        Renderer native = Native(u);
+        Assert.False(native.enabled);
+        if (reuse) u.unitBlueprint = Blueprint("UNIT_BOXER");
+        else
+        {
+            u.gameObject.SetActive(false);
+            Assert.True(native.enabled);
+            Assert.False(native.forceRenderingOff);
+        }
+        PluginFixture.Frames(1);
+        Assert.True(native.enabled);
+        Assert.False(native.forceRenderingOff);
+        Assert.True(visual == null);
+        Assert.Null(u.GetComponent<UmaVisualDriver>());
+        Drop(u.gameObject);
+    }
+
+    [Fact]
+    public void BlinkSpeechAndDeathReachEyeAndMouthMeshes()
+    {
+        Unit u = Spawn(4);
+        var t = Field<UmaVisualTemplate>(u.GetComponent<UmaVisualDriver>(), "faceTemplate");
+        MeshFilter eye = Node(u, "_M_Eye").GetComponent<MeshFilter>(), mouth = Node(u, "_M_Mouth").GetComponent<MeshFilter>();
+        for (int i = 0; i < 240 && eye.sharedMesh != t.EyeClosed; i++) PluginFixture.Frames(1);
+        Assert.Same(t.EyeClosed, eye.sharedMesh);
+        PluginFixture.Frames(20);
+        Assert.Same(t.EyeOpen, eye.sharedMesh);
+
+        u.GetComponent<UmaVisualDriver>().PlayFaceVoice(1f);
+        var seen = new HashSet<Mesh>();
+        for (int i = 0; i < 54; i++) { PluginFixture.Frames(1); seen.Add(mouth.sharedMesh); }
+        Assert.Equal(new HashSet<Mesh> { t.MouthMeshes[5], t.MouthMeshes[2] }, seen);
+        PluginFixture.Frames(12);
+        Assert.Same(t.MouthMeshes[1], mouth.sharedMesh);
+
+        u.dead = true;
+        PluginFixture.Frames(1);
+        Assert.Same(t.EyeClosed, eye.sharedMesh);
+        Assert.Same(t.MouthMeshes[3], mouth.sharedMesh);
+        Drop(u.gameObject);
+    }
+
+    [Fact]
+    public void OutlinesHideFarShowNearAndWidenWithDistance()
+    {
+        Unit u = Spawn(5);
+        Renderer[] outlines = u.transform.Find("UmaChibiVisual").GetComponentsInChildren<Renderer>(true).Where(r => r.name.StartsWith("UmaOutline_")).ToArray();
+        var shell = outlines.OfType<SkinnedMeshRenderer>().First();
+        var cam = new GameObject("VisualTestsCamera").AddComponent<Camera>();
+        try
+        {
+            Vector3 head = u.transform.position + Vector3.up;
+            cam.transform.position = head + Vector3.back * 5f;
+            PluginFixture.Frames(1);
+            Assert.All(outlines, r => Assert.True(r.enabled));
+            float near = shell.GetBlendShapeWeight(0);
+            cam.transform.position = head + Vector3.back * 130f;
+            PluginFixture.Frames(1);
+            Assert.All(outlines, r => Assert.False(r.enabled));
+            cam.transform.position = head + Vector3.back * 110f;
+            PluginFixture.Frames(1);
+            Assert.All(outlines, r => Assert.False(r.enabled));
+            cam.transform.position = head + Vector3.back * 90f;
+            PluginFixture.Frames(1);
+            Assert.All(outlines, r => Assert.True(r.enabled));
+            Assert.True(shell.GetBlendShapeWeight(0) > near + 50f, "near " + near + " far " + shell.GetBlendShapeWeight(0));
+        }
+        finally { Drop(cam.gameObject, u.gameObject); }
+    }
+}
