@@ -8,7 +8,8 @@ using Xunit;
 /// <summary>
 /// Boots the plug-in once per process, as the loader does, on the test output folder after writing the sample
 /// plug-in files there (that folder is the sample folder the README's start command uses). The folder also gets
-/// the physics pilot opt-in and a render reference bundle whose probe marker registration writes.
+/// a render reference bundle whose probe marker registration writes, and the physics pilot opt-in for this
+/// process only (the plug-in reads it at start; the sample folder is left without it).
 /// </summary>
 public sealed class PluginFixture
 {
@@ -23,6 +24,7 @@ public sealed class PluginFixture
         File.WriteAllText(Path.Combine(Root, "render_reference.unity3d"), Reference);
         File.Delete(Path.Combine(Root, "official_shader_probe.result.txt"));
         Plugin = Chainloader.LoadPlugins(Root).OfType<UmaChibiPlugin>().Single();
+        File.Delete(Path.Combine(Root, "physics_fit_pilot.enable"));
         Frames(2);
     }
 
