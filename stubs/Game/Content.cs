@@ -33,7 +33,7 @@ namespace Landfall.TABS
     }
 
     [Serializable]
-    public class PropItemData { internal int variant; }
+    public class PropItemData { }
 
     public class Faction : ScriptableObject
     {

@@ -217,7 +217,6 @@ namespace UnityEngine
         internal static Matrix4x4 identity { get { var m = new Matrix4x4(); m.m00 = m.m11 = m.m22 = m.m33 = 1; return m; } }
 
         public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
-        internal void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
         Vector3 Column3(int c) => new Vector3(this[0, c], this[1, c], this[2, c]);
 
         internal static Matrix4x4 Multiply(Matrix4x4 a, Matrix4x4 b)
@@ -236,11 +235,6 @@ namespace UnityEngine
             for (int c = 0; c < 4; c++) { m[0, c] = cols[c].x; m[1, c] = cols[c].y; m[2, c] = cols[c].z; }
             return m;
         }
-
-        // Affine: the bottom row is taken as (0, 0, 0, 1).
-        internal Vector3 MultiplyPoint(Vector3 p) => MultiplyVector(p) + Column3(3);
-        internal Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
 
         // The rotation part of a matrix that may carry scale: forward from column 2, up from column 1.
         public Quaternion rotation => Quaternion.LookRotation(Column3(2), Column3(1));
@@ -293,9 +287,7 @@ namespace UnityEngine
         internal Vector3 max => m_Center + m_Extents;
         internal void SetMinMax(Vector3 lo, Vector3 hi) { m_Extents = (hi - lo) * 0.5f; m_Center = lo + m_Extents; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        internal void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
         public void Expand(float amount) { float h = amount * 0.5f; m_Extents += new Vector3(h, h, h); }
-        internal bool Contains(Vector3 p) { Vector3 lo = min, hi = max; return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z; }
         internal Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";

@@ -7,17 +7,16 @@ namespace UnityEngine
     // world space: transform.TransformPoint for the live pose, or a given position/rotation/scale.
     internal static class Shape
     {
-        internal static Vector3 Mul(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
         internal static Vector3 Abs(Vector3 v) { return new Vector3(Mathf.Abs(v.x), Mathf.Abs(v.y), Mathf.Abs(v.z)); }
         internal static float MaxAbs(float a, float b) { return Mathf.Max(Mathf.Abs(a), Mathf.Abs(b)); }
-        internal static Func<Vector3, Vector3> At(Vector3 p, Quaternion r, Vector3 s) { return v => p + r * Mul(s, v); }
+        internal static Func<Vector3, Vector3> At(Vector3 p, Quaternion r, Vector3 s) { return v => p + r * Vector3.Scale(s, v); }
 
         // World AABB of the local box c ± e: all eight corners mapped, then enclosed.
         internal static Bounds Corners(Func<Vector3, Vector3> point, Vector3 c, Vector3 e)
         {
             Bounds b = new Bounds(point(c - e), Vector3.zero);
             for (int i = 1; i < 8; i++)
-                b.Encapsulate(point(c + Mul(e, new Vector3((i & 1) != 0 ? 1f : -1f, (i & 2) != 0 ? 1f : -1f, (i & 4) != 0 ? 1f : -1f))));
+                b.Encapsulate(point(c + Vector3.Scale(e, new Vector3((i & 1) != 0 ? 1f : -1f, (i & 2) != 0 ? 1f : -1f, (i & 4) != 0 ? 1f : -1f))));
             return b;
         }
 

@@ -76,7 +76,6 @@ namespace UnityEngine
         const string MiniSurface = "UmaChibi/MiniSurface", MiniCharaPrefix = "Gallop/3D/Chara/MiniChara";
         internal readonly HashSet<string> properties;
         internal readonly int queue;
-        internal readonly bool isBuiltIn;
 
         static Shader()
         {
@@ -85,18 +84,18 @@ namespace UnityEngine
             string[] particles = { "_MainTex", "_Color", "_LightingEnabled", "_ColorMode", "_FlipbookMode", "_SoftParticlesEnabled",
                 "_CameraFadingEnabled", "_DistortionEnabled", "_EmissionEnabled", "_Cull", "_Mode", "_BlendOp", "_SrcBlend", "_DstBlend", "_ZWrite" };
             foreach (var s in new[] {
-                new Shader("Standard", 2000, std, true),
-                new Shader("Unlit/Texture", 2000, new[] { "_MainTex" }, true),
-                new Shader("Unlit/Transparent", 3000, new[] { "_MainTex" }, true),
-                new Shader("Particles/Standard Unlit", 2000, particles, true),
-                new Shader("Legacy Shaders/Diffuse", 2000, new[] { "_MainTex", "_Color" }, true),
-                new Shader("Legacy Shaders/Transparent/Diffuse", 3000, new[] { "_MainTex", "_Color" }, true) })
+                new Shader("Standard", 2000, std),
+                new Shader("Unlit/Texture", 2000, new[] { "_MainTex" }),
+                new Shader("Unlit/Transparent", 3000, new[] { "_MainTex" }),
+                new Shader("Particles/Standard Unlit", 2000, particles),
+                new Shader("Legacy Shaders/Diffuse", 2000, new[] { "_MainTex", "_Color" }),
+                new Shader("Legacy Shaders/Transparent/Diffuse", 3000, new[] { "_MainTex", "_Color" }) })
                 builtIn.Add(s.name, s);
         }
 
-        Shader(string shaderName, int renderQueue, IEnumerable<string> props, bool isBuiltIn)
+        Shader(string shaderName, int renderQueue, IEnumerable<string> props)
         {
-            name = shaderName; queue = renderQueue; properties = new HashSet<string>(props); this.isBuiltIn = isBuiltIn;
+            name = shaderName; queue = renderQueue; properties = new HashSet<string>(props);
         }
 
         public static Shader Find(string name)
@@ -118,10 +117,10 @@ namespace UnityEngine
         {
             if (!Supported(shaderName)) return null;
             Shader b;
-            if (builtIn.TryGetValue(shaderName, out b)) return new Shader(shaderName, b.queue, b.properties, false);
+            if (builtIn.TryGetValue(shaderName, out b)) return new Shader(shaderName, b.queue, b.properties);
             if (shaderName == MiniSurface)
-                return new Shader(shaderName, 2000, new[] { "_MainTex", "_Color", "_CharaColor", "_StageStrength", "_Cutoff", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" }, false);
-            return new Shader(shaderName, 2000, new[] { "_MainTex", "_Color" }, false);
+                return new Shader(shaderName, 2000, new[] { "_MainTex", "_Color", "_CharaColor", "_StageStrength", "_Cutoff", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" });
+            return new Shader(shaderName, 2000, new[] { "_MainTex", "_Color" });
         }
     }
 
@@ -161,8 +160,6 @@ namespace UnityEngine
         internal Texture GetTextureValue(string name) { Texture v; return textures.TryGetValue(name, out v) ? v : null; }
         internal string GetTag(string tag) { string v; return tags.TryGetValue(tag, out v) ? v : null; }
         internal bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
-        internal string[] enabledKeywords { get { return keywords.ToArray(); } }
-        internal bool HasValue(string name) { return floats.ContainsKey(name) || colors.ContainsKey(name) || textures.ContainsKey(name); }
     }
 
     public class Texture : Object
@@ -174,13 +171,12 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        internal TextureFormat format; internal bool mipChain, readable = true;
         internal byte[] pixels;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture size must be positive");
-            this.width = width; this.height = height; format = textureFormat; this.mipChain = mipChain;
+            this.width = width; this.height = height;
             pixels = new byte[width * height * 4];
         }
 
@@ -201,8 +197,7 @@ namespace UnityEngine
             try { img = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha); }
             catch (Exception) { return false; }
             if (img == null || img.Width <= 0 || img.Height <= 0 || img.Data == null) return false;
-            tex.width = img.Width; tex.height = img.Height; tex.pixels = img.Data; tex.format = TextureFormat.RGBA32;
-            tex.readable = !markNonReadable;
+            tex.width = img.Width; tex.height = img.Height; tex.pixels = img.Data;
             return true;
         }
     }
