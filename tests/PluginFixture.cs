@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
 using Landfall.TABS;
 using UnityEngine;
@@ -31,12 +32,17 @@ public sealed class PluginFixture
     public static void Frames(int count, float dt = 1f / 60f) { for (int i = 0; i < count; i++) Engine.Frame(dt); }
     public static bool Logged(string text) { lock (Debug.Lines) return Debug.Lines.Any(l => l.Contains(text)); }
 
-    /// <summary>Places a unit of the blueprint whose entity name is given (a clone's name or a base unit's key).</summary>
+    public static T Field<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o); }
+    /// <summary>The blueprint whose entity name is given (a clone's name or a base unit's key).</summary>
+    public static UnitBlueprint Blueprint(string name) { return ContentDatabase.Instance().LandfallContentDatabase.GetUnitBlueprints().First(b => b.Entity.Name == name); }
+    /// <summary>The node of a unit's model named "n&lt;index&gt;_&lt;name&gt;".</summary>
+    public static Transform Node(Unit u, string name) { return u.transform.Find("UmaChibiVisual").GetComponentsInChildren<Transform>(true).Single(t => t.name.EndsWith("_" + name)); }
+
+    /// <summary>Places a unit of the named blueprint.</summary>
     public static Unit Spawn(string name, Vector3 at)
     {
-        var blueprint = ContentDatabase.Instance().LandfallContentDatabase.GetUnitBlueprints().First(b => b.Entity.Name == name);
         Unit unit = null;
-        blueprint.Spawn(at, Quaternion.identity, 0, ref unit, 1f, true, false, 0, false);
+        Blueprint(name).Spawn(at, Quaternion.identity, 0, ref unit, 1f, true, false, 0, false);
         return unit;
     }
 }

@@ -18,16 +18,15 @@ public sealed class RegistrationTests : IDisposable
     public RegistrationTests(PluginFixture fixture) { this.fixture = fixture; }
     public void Dispose() { Directory.Delete(dir, true); }
 
-    static T Field<T>(object o, string n) { return (T)o.GetType().GetField(n, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o); }
     static UmaRoster.Entry[] Sample() { return UmaRoster.Entries.Where(e => SampleFiles.Stems.Contains(Path.GetFileNameWithoutExtension(e.File))).ToArray(); }
 
     [Fact]
     public void RegistrationAddsTheFactionWithFourClones()
     {
         var db = ContentDatabase.Instance();
-        var units = Field<Dictionary<DatabaseID, UnitBlueprint>>(db.LandfallContentDatabase, "m_unitBlueprints");
-        var factions = Field<Dictionary<DatabaseID, Faction>>(db.LandfallContentDatabase, "m_factions");
-        var assets = Field<Dictionary<DatabaseID, Object>>(db.AssetLoader, "m_nonStreamableAssets");
+        var units = PluginFixture.Field<Dictionary<DatabaseID, UnitBlueprint>>(db.LandfallContentDatabase, "m_unitBlueprints");
+        var factions = PluginFixture.Field<Dictionary<DatabaseID, Faction>>(db.LandfallContentDatabase, "m_factions");
+        var assets = PluginFixture.Field<Dictionary<DatabaseID, Object>>(db.AssetLoader, "m_nonStreamableAssets");
         var sample = Sample();
         var clones = new List<UnitBlueprint>();
         foreach (var e in sample)
@@ -38,7 +37,7 @@ public sealed class RegistrationTests : IDisposable
             Assert.Same(clone, assets[id]);
             Assert.Equal((id, e.Name, b.health, b.GetUnitCost(false)), (clone.Entity.GUID, clone.Entity.Name, clone.health, clone.GetUnitCost(false)));
             Assert.NotSame(b.Entity, clone.Entity);
-            Assert.Empty(clone.m_props); Assert.Empty(clone.m_propData); Assert.Empty(Field<DatabaseID[]>(clone, "m_propDatabaseIds")); Assert.Single(b.m_props);
+            Assert.Empty(clone.m_props); Assert.Empty(clone.m_propData); Assert.Empty(PluginFixture.Field<DatabaseID[]>(clone, "m_propDatabaseIds")); Assert.Single(b.m_props);
             var icon = clone.Entity.GetSpriteIcon();
             Assert.Equal((256, 256), (icon.texture.width, icon.texture.height));
             clones.Add(clone);
@@ -57,7 +56,7 @@ public sealed class RegistrationTests : IDisposable
     [Fact]
     public void RegistrationBuildsMaterialsOutlinesAndProbeMarker()
     {
-        var templates = Field<Dictionary<DatabaseID, UmaVisualTemplate>>(fixture.Plugin, "templates");
+        var templates = PluginFixture.Field<Dictionary<DatabaseID, UmaVisualTemplate>>(fixture.Plugin, "templates");
         foreach (var e in Sample())
         {
             foreach (var r in templates[new DatabaseID(0, e.Id)].Root.GetComponentsInChildren<Renderer>(true).Where(r => !r.name.StartsWith("Uma")))

@@ -10,11 +10,8 @@ public sealed class VisualTests
 {
     public VisualTests(PluginFixture fixture) { }
 
-    static T Field<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o); }
     static Unit Spawn(int i, string name = "Tokai Teio") { return PluginFixture.Spawn(name, new Vector3(80 + 4 * i, 0, 0)); }
-    static UnitBlueprint Blueprint(string name) { return ContentDatabase.Instance().LandfallContentDatabase.GetUnitBlueprints().First(b => b.Entity.Name == name); }
     static Renderer Native(Unit u) { return u.transform.Find("Rigidbodies/Mesh/Armature/TabsUnit").GetComponent<Renderer>(); }
-    static Transform Node(Unit u, string suffix) { return u.transform.Find("UmaChibiVisual").GetComponentsInChildren<Transform>(true).Single(t => t.name.EndsWith(suffix)); }
     static int LogMark() { lock (Debug.Lines) return Debug.Lines.Count; }
     static bool LoggedSince(int mark, string text) { lock (Debug.Lines) return Debug.Lines.Skip(mark).Any(l => l.Contains(text)); }
     static void Drop(params Object[] objects) { foreach (var o in objects) Object.Destroy(o); PluginFixture.Frames(1); }
@@ -31,7 +28,7 @@ public sealed class VisualTests
         Assert.True(LoggedSince(mark, "UMA_VISUAL_BOUND Tokai Teio immediate=True"));
 
         PluginFixture.Frames(1);
-        Transform arm = u.transform.Find("Rigidbodies/Skeleton/Hip/Chest/Arm_L"), node = Node(u, "_Arm_L");
+        Transform arm = u.transform.Find("Rigidbodies/Skeleton/Hip/Chest/Arm_L"), node = PluginFixture.Node(u, "Arm_L");
         Quaternion armBefore = arm.rotation, nodeBefore = node.rotation;
         arm.rotation = Quaternion.AngleAxis(40f, Vector3.forward) * arm.rotation;
         PluginFixture.Frames(3);
@@ -46,7 +43,7 @@ public sealed class VisualTests
     {
         int mark = LogMark();
         Unit u = Spawn(1, "UNIT_BOXER");
-        u.unitBlueprint = Blueprint("Tokai Teio");
+        u.unitBlueprint = PluginFixture.Blueprint("Tokai Teio");
         PluginFixture.Frames(1);
         Assert.Null(u.GetComponent<UmaVisualDriver>());
         PluginFixture.Frames(36);
@@ -66,7 +63,7 @@ public sealed class VisualTests
         GameObject visual = u.transform.Find("UmaChibiVisual").gameObject;
         Renderer native = Native(u);
         Assert.False(native.enabled);
-        if (reuse) u.unitBlueprint = Blueprint("UNIT_BOXER");
+        if (reuse) u.unitBlueprint = PluginFixture.Blueprint("UNIT_BOXER");
         else
         {
             u.gameObject.SetActive(false);
@@ -85,8 +82,8 @@ public sealed class VisualTests
     public void BlinkSpeechAndDeathReachEyeAndMouthMeshes()
     {
         Unit u = Spawn(4);
-        var t = Field<UmaVisualTemplate>(u.GetComponent<UmaVisualDriver>(), "faceTemplate");
-        MeshFilter eye = Node(u, "_M_Eye").GetComponent<MeshFilter>(), mouth = Node(u, "_M_Mouth").GetComponent<MeshFilter>();
+        var t = PluginFixture.Field<UmaVisualTemplate>(u.GetComponent<UmaVisualDriver>(), "faceTemplate");
+        MeshFilter eye = PluginFixture.Node(u, "M_Eye").GetComponent<MeshFilter>(), mouth = PluginFixture.Node(u, "M_Mouth").GetComponent<MeshFilter>();
         for (int i = 0; i < 240 && eye.sharedMesh != t.EyeClosed; i++) PluginFixture.Frames(1);
         Assert.Same(t.EyeClosed, eye.sharedMesh);
         PluginFixture.Frames(20);

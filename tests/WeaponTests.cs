@@ -19,7 +19,6 @@ public sealed class WeaponTests
 
     static Unit At(string name, int i) { return PluginFixture.Spawn(name, new Vector3(120 + 4 * i, 0, 0)); }
     static int Count(string text) { lock (Debug.Lines) return Debug.Lines.Count(l => l.Contains(text)); }
-    static Transform Node(Unit u, string name) { return u.transform.Find("UmaChibiVisual").GetComponentsInChildren<Transform>(true).First(t => t.name.EndsWith("_" + name)); }
     static Vector3 Grip(Joint j) { return j.transform.TransformPoint(j.anchor); }
     static Joint Held(Unit u, bool left) { return (left ? u.holdingHandler.leftObject : u.holdingHandler.rightObject).GetComponent<ConfigurableJoint>(); }
     static Rigidbody[] Bodies(Unit u) { return u.transform.Find("Rigidbodies").GetComponentsInChildren<Rigidbody>(true); }
@@ -52,7 +51,7 @@ public sealed class WeaponTests
         Transform bow = week.GetComponentsInChildren<RangeWeapon>(true)[0].transform, home = archer.GetComponentsInChildren<RangeWeapon>(true)[0].transform;
         Assert.NotNull(week.GetComponent<DirectHandWeapons>());
         PluginFixture.Frames(1);
-        Near(Node(week, "Hand_Attach_L").position, bow.Find("ObjectTransform").position);
+        Near(PluginFixture.Node(week, "Hand_Attach_L").position, bow.Find("ObjectTransform").position);
         Assert.True(Vector3.Distance(bow.localPosition, home.localPosition) > .01f);
         week.dead = true;
         PluginFixture.Frames(2);
@@ -61,7 +60,7 @@ public sealed class WeaponTests
         // Alive again, it follows the hand until its tracker goes away, which puts it back too.
         week.dead = false;
         PluginFixture.Frames(1);
-        Near(Node(week, "Hand_Attach_L").position, bow.Find("ObjectTransform").position);
+        Near(PluginFixture.Node(week, "Hand_Attach_L").position, bow.Find("ObjectTransform").position);
         Object.Destroy(week.GetComponent<DirectHandWeapons>());
         PluginFixture.Frames(2);
         Near(home.localPosition, bow.localPosition);
@@ -76,7 +75,7 @@ public sealed class WeaponTests
         PluginFixture.Frames(3);
         Joint j = Held(mcqueen, false);
         Assert.Equal(fits + 1, Count("UMA_PHYSICAL_WEAPON_FIT Mejiro McQueen KnightSword_1"));
-        Near(Node(mcqueen, "Hand_Attach_R").position, Grip(j), .01f);
+        Near(PluginFixture.Node(mcqueen, "Hand_Attach_R").position, Grip(j), .01f);
         Assert.True(Vector3.Distance(j.connectedAnchor, Held(squire, false).connectedAnchor) > .01f);
         Near(Grip(j), j.connectedBody.transform.TransformPoint(j.connectedAnchor));
         Done(mcqueen, squire);
@@ -130,7 +129,7 @@ public sealed class WeaponTests
         string[] onto = { "Hip", "Chest", "Neck", "Arm_L", "Hand_Attach_L", "Arm_R", "Hand_Attach_R", "Thigh_L", "Knee_L", "Thigh_R", "Knee_R" };
         for (int i = 0; i < 11; i++)
         {
-            Near(Node(oguri, onto[i]).position, fitted[i].position, .01f);
+            Near(PluginFixture.Node(oguri, onto[i]).position, fitted[i].position, .01f);
             Assert.NotEqual(plain[i].transform.localScale, fitted[i].transform.localScale);
             foreach (var j in fitted[i].GetComponents<Joint>()) Near(Grip(j), j.connectedBody.transform.TransformPoint(j.connectedAnchor), .015f);
         }
