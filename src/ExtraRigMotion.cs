@@ -79,7 +79,7 @@ internal sealed class ExtraRigMotion
     }
     static Vector3 Impulse(Quaternion previous, Quaternion current, float dt)
     {
-        // A step outside (0.0001, 0.25] seconds yields no impulse, and neither does a turn over 90
+        // A step outside [0.0001, 0.25] seconds yields no impulse, and neither does a turn over 90
         // degrees.
         if (dt < 0.0001f || dt > 0.25f) return Vector3.zero;
         float angle; Vector3 axis;

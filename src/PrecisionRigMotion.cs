@@ -57,7 +57,7 @@ internal sealed class PrecisionRigMotion
                 l.RestB = l.B.localPosition; l.RestC = l.C.localPosition;
                 // Ankle height above the lowest body vertex, measured in root space and then
                 // turned into a world length so root scale applies. Never negative.
-                if (arm != 0) l.SoleOffset = Mathf.Max(0f, root.TransformVector(Vector3.up * (root.InverseTransformPoint(l.C.position).y - groundY)).magnitude);
+                if (arm != 0) l.SoleOffset = Mathf.Max(0f, root.InverseTransformPoint(l.C.position).y - groundY) * root.TransformVector(Vector3.up).magnitude;
                 limbs.Add(l);
             }
             foreach (var kv in placementNodes)

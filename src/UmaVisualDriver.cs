@@ -126,7 +126,7 @@ public sealed class UmaVisualDriver : MonoBehaviour
         faceTemplate = t;
         MeshFilter[] filters = visual.GetComponentsInChildren<MeshFilter>(true);
         eyes = filters.FirstOrDefault(f => f.sharedMesh == t.EyeOpen);
-        mouth = filters.FirstOrDefault(f => f.sharedMesh == t.MouthMeshes[1]);
+        mouth = t.MouthMeshes.ContainsKey(1) ? filters.FirstOrDefault(f => f.sharedMesh == t.MouthMeshes[1]) : null;
         // Maps the instance ID into [0, 3.6); Abs handles negative IDs, for example -12345 gives
         // 345 and so 1.242.
         facePhase = (Mathf.Abs(u.GetInstanceID() % 1000) / 1000f) * 3.6f;

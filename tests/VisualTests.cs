@@ -103,6 +103,37 @@ public sealed class VisualTests
         Drop(u.gameObject);
     }
 
+    /// <summary>Binds a Boxer to a model built from the sample pack as tweaked.</summary>
+    static (Unit, UmaVisualTemplate) Bound(int i, System.Action<SampleFiles.Model> tweak)
+    {
+        string path = System.IO.Path.GetTempFileName();
+        System.IO.File.WriteAllBytes(path, SampleFiles.Pack(tweak));
+        var t = UmaVisualTemplate.Create(UmaModelPack.Load(path), null);
+        System.IO.File.Delete(path);
+        Unit u = Spawn(i, "UNIT_BOXER");
+        u.gameObject.AddComponent<UmaVisualDriver>().Bind(u, t);
+        return (u, t);
+    }
+
+    [Fact]
+    public void PackWithoutMouthStillBindsWithAWarning()
+    {
+        int mark = LogMark();
+        var (u, t) = Bound(6, m => m.Parts.RemoveAll(p => m.Nodes[p.Node].Name == "M_Mouth"));
+        Assert.True(LoggedSince(mark, "UMA_FACE_ATLAS_BIND_MISSING UNIT_BOXER eyes=True mouth=False"));
+        Drop(u.gameObject); t.Dispose();
+    }
+
+    [Fact]
+    public void AnkleBelowTheBodyMeshHasNoSoleOffset()
+    {
+        // The body mesh ends above the ankles, so no sole lies under them.
+        var (u, t) = Bound(7, m => { foreach (var p in m.Parts.Where(p => m.Nodes[p.Node].Name == "M_Body")) for (int i = 1; i < p.Pos.Count; i += 3) p.Pos[i] += .1f; });
+        var limbs = PluginFixture.Field<System.Collections.IEnumerable>(PluginFixture.Field<object>(u.GetComponent<UmaVisualDriver>(), "precisionRig"), "limbs");
+        foreach (var l in limbs) Assert.Equal(0f, l.GetType().GetField("SoleOffset", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(l));
+        Drop(u.gameObject); t.Dispose();
+    }
+
     [Fact]
     public void OutlinesHideFarShowNearAndWidenWithDistance()
     {
