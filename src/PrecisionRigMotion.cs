@@ -72,9 +72,9 @@ internal sealed class PrecisionRigMotion
                     ? placementNodes[child].position - bone.position : bone.position - bone.parent.position;
                 // fist plane: across fingers (to thumb side), up from knuckles
                 Vector3 across = root.TransformDirection(Vector3.down);
-                // The thumb curls toward the ring finger's base instead of along the root's down
-                // axis.
-                if (n.StartsWith("Thumb_")) across = (placementNodes["Ring_01_" + side].position - bone.position).normalized;
+                // The thumb curls toward the ring finger's base, when there is one, instead of along
+                // the root's down axis.
+                if (n.StartsWith("Thumb_") && placementNodes.TryGetValue("Ring_01_" + side, out var ring)) across = (ring.position - bone.position).normalized;
                 Vector3 up = Vector3.Cross(along, across);
                 // Along and across are parallel, so there is no curl plane; the finger is left
                 // uncurled.

@@ -22,9 +22,9 @@ internal static class UmaVoiceRuntime {
     /// </summary>
     internal static void Install(string root, DatabaseID[] ids, string[] models, string[] fallback) {
         if (ids.Length != models.Length || ids.Length != fallback.Length) throw new ArgumentException("Voice roster mismatch");
-        // The id joins managed before any clip loads. If a unit fails to load, or its id is a
-        // duplicate that makes clips.Add throw, it stays managed with no clips, so Replace
-        // silences its stock sounds.
+        // The id joins managed before any clip loads. If a unit fails to load, it stays managed
+        // with no clips, so Replace silences its stock sounds; a duplicate id that already has
+        // clips makes clips.Add throw and keeps those clips.
         for (int i = 0; i < ids.Length; i++) try {
             managed.Add(ids[i]); string d = Path.Combine(root, "voice_official"); clips.Add(ids[i], new Pair{Select=Load(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"select"))),Battle=Load(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"battle"))),Death=File.Exists(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"death")))?Load(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"death")))as AudioClip:null});
         } catch (Exception ex) { Debug.LogWarning("UMA_VOICE_UNIT_FALLBACK " + models[i] + " " + ex.Message); }

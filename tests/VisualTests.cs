@@ -135,6 +135,14 @@ public sealed class VisualTests
     }
 
     [Fact]
+    public void ThumbWithoutARingFingerStillBinds()
+    {
+        var (u, t) = Bound(8, m => m.Nodes[m.Find("Ring_01_L")].Name = "Pinky_01_L");
+        Assert.NotNull(PluginFixture.Field<object>(u.GetComponent<UmaVisualDriver>(), "precisionRig"));
+        Drop(u.gameObject); t.Dispose();
+    }
+
+    [Fact]
     public void OutlinesHideFarShowNearAndWidenWithDistance()
     {
         Unit u = Spawn(5);
