@@ -107,7 +107,7 @@ public sealed class VisualTests
     static (Unit, UmaVisualTemplate) Bound(int i, System.Action<SampleFiles.Model> tweak)
     {
         string path = System.IO.Path.GetTempFileName();
-        System.IO.File.WriteAllBytes(path, SampleFiles.Pack(tweak));
+        SampleFiles.WritePack(path, tweak);
         var t = UmaVisualTemplate.Create(UmaModelPack.Load(path), null);
         System.IO.File.Delete(path);
         Unit u = Spawn(i, "UNIT_BOXER");
