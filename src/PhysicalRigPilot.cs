@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-using HarmonyLib;
-using BepInEx;
 using Landfall.TABS;
 using GameState = Landfall.TABS.GameState;
 
@@ -16,7 +13,7 @@ internal sealed class PhysicalRigPilot {
     internal static void Configure(string root) { enabled = File.Exists(Path.Combine(root, "physics_fit_pilot.enable")); if (enabled) Debug.LogWarning("UMA_PHYSICS_PILOT_OPT_IN only Oguri Cap, placement and kinematic bodies"); }
     readonly Unit unit;
     readonly Transform visual;
-    readonly Dictionary<string, Transform> q = new Dictionary<string, Transform>(), native = new Dictionary<string, Transform>();
+    readonly Dictionary<string, Transform> modelNodes = new Dictionary<string, Transform>(), native = new Dictionary<string, Transform>();
     readonly HashSet<string> gates = new HashSet<string>();
     readonly List<Pose> snapshots = new List<Pose>();
     readonly List<Anchor> anchors = new List<Anchor>();
@@ -25,7 +22,7 @@ internal sealed class PhysicalRigPilot {
     float oldRadius, oldBaseHeight, faceRadius, retry;
     bool savedHeight, savedHead, attempted, applied;
     internal bool Applied { get { return applied; } }
-    internal Vector3 HipPosition { get { return q["Hip"].position; } }
+    internal Vector3 HipPosition { get { return modelNodes["Hip"].position; } }
     static readonly FieldInfo stateField = typeof(DataHandler).GetField("m_gameStateManager", BindingFlags.Instance | BindingFlags.NonPublic);
     /// <summary>
     /// Columns per row: body under "Rigidbodies", the model node the body is moved onto, and two
@@ -41,14 +38,14 @@ internal sealed class PhysicalRigPilot {
     };
     internal PhysicalRigPilot(Unit u, UmaModelPack p, Transform[] source, Transform[] targets, Dictionary<string, Transform> nodes, Transform model) {
         unit = u; visual = model;
-        // source, targets and p.Anchors share indices. q holds replacement-model transforms and
-        // native holds the original-rig transforms, both keyed by node name.
-        for (int i = 0; i < p.Anchors.Length; i++) { string name = p.Nodes[p.Anchors[i].Node].Name; q[name] = source[i]; native[name] = targets[i]; }
+        // source, targets and p.Anchors share indices. modelNodes holds replacement-model
+        // transforms and native holds the original-rig transforms, both keyed by node name.
+        for (int i = 0; i < p.Anchors.Length; i++) { string name = p.Nodes[p.Anchors[i].Node].Name; modelNodes[name] = source[i]; native[name] = targets[i]; }
         for (int i = 0; i < p.Nodes.Length; i++) {
             string name = p.Nodes[i].Name;
             // Hand attach nodes come from the nodes dictionary under "n<index>_<name>" and replace
             // any anchor entry of the same name. They serve as the weapon grip targets.
-            if (name == "Hand_Attach_L" || name == "Hand_Attach_R") q[name] = nodes["n" + i + "_" + name];
+            if (name == "Hand_Attach_L" || name == "Hand_Attach_R") modelNodes[name] = nodes["n" + i + "_" + name];
         }
         var mesh = p.Meshes.First(m => p.Nodes[m.Node].Name.StartsWith("M_Face", StringComparison.Ordinal));
         Bounds bounds = new Bounds(UmaVisualTemplate.V(mesh.Positions, 0), Vector3.zero);
@@ -56,7 +53,7 @@ internal sealed class PhysicalRigPilot {
         // the second.
         for (int i = 3; i < mesh.Positions.Length; i += 3) bounds.Encapsulate(UmaVisualTemplate.V(mesh.Positions, i));
         // Stored relative to Head so the face centre follows the head after bodies move.
-        faceLocal = q["Head"].InverseTransformPoint(model.TransformPoint(bounds.center));
+        faceLocal = modelNodes["Head"].InverseTransformPoint(model.TransformPoint(bounds.center));
         float r = 0; for (int i = 0; i < mesh.Positions.Length; i += 3) r = Mathf.Max(r, Vector3.Distance(UmaVisualTemplate.V(mesh.Positions, i), bounds.center));
         // Only the x component of the model scale is applied to the radius.
         faceRadius = r * Mathf.Abs(model.lossyScale.x);
@@ -123,13 +120,13 @@ internal sealed class PhysicalRigPilot {
         if (!PhysicsPilotPolicy.CanApply(enabled, unit.unitBlueprint.Entity.Name, true, allKinematic, bodies.Count, bodyJoints.Length, 2)) return Wait("not all rigidbodies kinematic");
         Dictionary<string, float> factors = new Dictionary<string, float>();
         foreach (string[] s in map) {
-            float target = Vector3.Distance(q[s[2]].position, q[s[3]].position), original = Vector3.Distance(native[s[2]].position, native[s[3]].position), factor = PhysicsPilotPolicy.BodyScale(target, original);
+            float target = Vector3.Distance(modelNodes[s[2]].position, modelNodes[s[3]].position), original = Vector3.Distance(native[s[2]].position, native[s[3]].position), factor = PhysicsPilotPolicy.BodyScale(target, original);
             // Marking attempted stops a bad segment from being retried every 0.2 s.
             if (float.IsNaN(factor)) { attempted = true; Debug.LogWarning("UMA_PHYSICS_PILOT_REJECT invalid segment " + s[0]); return false; }
             factors[s[0]] = factor;
         }
         headSphere = bodies["Head"].GetComponentsInChildren<SphereCollider>(true).FirstOrDefault(c => c.attachedRigidbody == bodies["Head"] && c.name == "Collider" && !c.isTrigger);
-        if (headSphere == null || !headSphere.enabled || !q.ContainsKey("Hand_Attach_L") || !q.ContainsKey("Hand_Attach_R")) return false;
+        if (headSphere == null || !headSphere.enabled || !modelNodes.ContainsKey("Hand_Attach_L") || !modelNodes.ContainsKey("Hand_Attach_R")) return false;
         // Set before any change, so a failed fit is never retried. The static claim limits the fit
         // to one unit per process.
         attempted = true; claimed = true;
@@ -141,7 +138,7 @@ internal sealed class PhysicalRigPilot {
             oldBaseHeight = unit.data.baseHeight; savedHeight = true;
             // Captured before the bodies move. These serve as the grip targets and as the
             // reference for the grip error.
-            Vector3 leftGripOld = q["Hand_Attach_L"].position, rightGripOld = q["Hand_Attach_R"].position;
+            Vector3 leftGripOld = modelNodes["Hand_Attach_L"].position, rightGripOld = modelNodes["Hand_Attach_R"].position;
             Vector3 leftScale = leftBody.transform.localScale, rightScale = rightBody.transform.localScale;
             Vector3 leftOldAnchor = leftGrip.anchor, rightOldAnchor = rightGrip.anchor;
             // Mean of the two arm segment factors, clamped. For example, 0.9 and 1.1 average to
@@ -151,14 +148,14 @@ internal sealed class PhysicalRigPilot {
             Vector3 oldHip = bodies["Hip"].position;
             foreach (string[] s in map) {
                 // The factor multiplies the current local scale rather than replacing it.
-                Rigidbody b = bodies[s[0]]; b.transform.localScale = b.transform.localScale * factors[s[0]]; SetPos(b, q[s[1]].position);
+                Rigidbody b = bodies[s[0]]; b.transform.localScale = b.transform.localScale * factors[s[0]]; SetPos(b, modelNodes[s[1]].position);
             }
             foreach (Joint j in bodyJoints) {
                 string name = j.GetComponent<Rigidbody>().name;
-                var map0 = map.First(s => s[0] == name);
-                SetJoint(j, q[map0[2]].position);
+                var row = map.First(s => s[0] == name);
+                SetJoint(j, modelNodes[row[2]].position);
             }
-            Vector3 face = q["Head"].TransformPoint(faceLocal);
+            Vector3 face = modelNodes["Head"].TransformPoint(faceLocal);
             headSphere.center = headSphere.transform.InverseTransformPoint(face);
             Vector3 lossy = headSphere.transform.lossyScale;
             // A SphereCollider scales its radius by the largest absolute lossy axis, so dividing
