@@ -24,13 +24,13 @@ public static class CombatMotionPolicy
         speed = Clamp(speed, 0f, 1f);
         // As speed rises the period shortens and the amplitude grows. The final angle is clamped
         // to ±24 degrees.
-        float period = vertical != 0 ? 0.779f + -0.297f * speed
-            : 0.854f + -0.27099997f * speed;
+        float period = vertical != 0 ? 0.779f - 0.297f * speed
+            : 0.854f - 0.27099997f * speed;
         float amplitude = vertical != 0 ? 17.3f + 18.400002f * speed
             : 24.9f + 20.6f * speed;
         float damping = 0.16f + 0.32f * speed;
         return Clamp((float)System.Math.Sin(
-            6.283185307179586 * (time / period + phase)) * amplitude * damping,
+            2 * System.Math.PI * (time / period + phase)) * amplitude * damping,
             -24f, 24f);
     }
     public static float SmoothSpeed(float current, float target, float dt)
@@ -55,12 +55,12 @@ public static class CombatMotionPolicy
         float s = Clamp(speed, 0f, 1f);
         float amp = vertical != 0 ? 2f + 4f * s : 3.5f + 8.5f * s;
         // The vertical axis runs a quarter cycle ahead of the horizontal one.
-        return (float)System.Math.Sin(6.283185307179586 *
+        return (float)System.Math.Sin(2 * System.Math.PI *
             (phase - lag + (vertical != 0 ? 0.25f : 0f))) * amp;
     }
     public static float Ear(float time, float speed, float phase)
     {
-        return (float)System.Math.Sin(6.283185307179586 *
+        return (float)System.Math.Sin(2 * System.Math.PI *
             (time / 1.25f + phase)) * (3.5f + 5f * Clamp(speed, 0f, 1f));
     }
 }

@@ -70,13 +70,13 @@ internal static class MiniRenderRuntime {
  /// unloads the bundle and leaves Surface on built-in shaders.
  /// </summary>
  internal static void LoadCustom(string root) {
-  string bundle=Path.Combine(root,"uma_mini_2019.unity3d");
+  string bundle=Path.Combine(root,ShaderPackagePolicy.CustomFile);
   if(!File.Exists(bundle))return;
   try {
    customBundle=AssetBundle.LoadFromFile(bundle);
    if(customBundle==null)throw new InvalidDataException("Custom bundle rejected");
    Shader s=customBundle.LoadAsset<Shader>("assets/minisurface.shader");
-   if(s==null||s.name!="UmaChibi/MiniSurface"||!s.isSupported)throw new InvalidDataException("Custom shader unsupported");
+   if(s==null||s.name!=ShaderPackagePolicy.CustomName||!s.isSupported)throw new InvalidDataException("Custom shader unsupported");
    custom=s;
    Debug.Log("UMA_CUSTOM_SHADER_READY "+s.name);
   } catch(Exception x) {

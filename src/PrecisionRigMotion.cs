@@ -107,7 +107,7 @@ internal sealed class PrecisionRigMotion
             var d = left ? h.holdableData.leftHand : h.holdableData.rightHand;
             if (d != null) return d;
         }
-        return left ? (Transform)(h.hl == null ? null : h.hl.transform) : (h.hr == null ? null : h.hr.transform);
+        return left ? (h.hl == null ? null : h.hl.transform) : (h.hr == null ? null : h.hr.transform);
     }
     /// <summary>
     /// Rotates in world space toward mapping current onto desired, by at most maxAngle degrees per

@@ -4,10 +4,9 @@ public static class SoftLight
 {
     private const float Kx = 0.45f, Ky = 0.5f, Kz = 0.7f;
     /// <summary>
-    /// Length of (Kx, Ky, Kz): 0.2025 + 0.25 + 0.49 = 0.9425, which makes the dot a true cosine. It
-    /// must change with K.
+    /// Length of (Kx, Ky, Kz): 0.2025 + 0.25 + 0.49 = 0.9425, which makes the dot a true cosine.
     /// </summary>
-    private static readonly float length = (float)Math.Sqrt(0.9424999725818637);
+    private static readonly float length = (float)Math.Sqrt(Kx * Kx + Ky * Ky + Kz * Kz);
 
     /// <summary>
     /// Null, surrounding spaces and case are ignored.

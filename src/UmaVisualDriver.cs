@@ -121,7 +121,7 @@ public sealed class UmaVisualDriver : MonoBehaviour
             }
         }
         Renderer[] all = visual.GetComponentsInChildren<Renderer>(true);
-        outlines = all.Where(r => r.name.StartsWith("UmaOutline_", StringComparison.Ordinal)).ToArray();
+        outlines = all.Where(r => r.name.StartsWith(MiniRenderRuntime.OutlinePrefix, StringComparison.Ordinal)).ToArray();
         // A stable per-unit skew keeps synchronized armies from blinking together.
         faceTemplate = t;
         MeshFilter[] filters = visual.GetComponentsInChildren<MeshFilter>(true);

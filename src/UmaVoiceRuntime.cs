@@ -26,7 +26,7 @@ internal static class UmaVoiceRuntime {
         // with no clips, so Replace silences its stock sounds; a duplicate id that already has
         // clips makes clips.Add throw and keeps those clips.
         for (int i = 0; i < ids.Length; i++) try {
-            managed.Add(ids[i]); string d = Path.Combine(root, "voice_official"); clips.Add(ids[i], new Pair{Select=Load(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"select"))),Battle=Load(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"battle"))),Death=File.Exists(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"death")))?Load(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"death")))as AudioClip:null});
+            managed.Add(ids[i]); string d = Path.Combine(root, "voice_official"); clips.Add(ids[i], new Pair{Select=Load(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"select"))),Battle=Load(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"battle"))),Death=File.Exists(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"death")))?Load(Path.Combine(d, JapaneseVoicePolicy.Path(models[i],"death"))):null});
         } catch (Exception ex) { Debug.LogWarning("UMA_VOICE_UNIT_FALLBACK " + models[i] + " " + ex.Message); }
         var harmony = new Harmony("zalmelor.tabs.umachibi.voice");
         harmony.Patch(AccessTools.Method(typeof(UnitSounds),"PlayVocalSound"),prefix:new HarmonyMethod(typeof(UmaVoiceRuntime).GetMethod("Battle",BindingFlags.Static|BindingFlags.NonPublic)));

@@ -11,7 +11,7 @@ internal sealed class WeaponClearance {
     /// Only primitive colliders and convex meshes are accepted, because ClosestPoint supports only
     /// those.
     /// </summary>
-    private static bool Supported(Collider c) { return c is BoxCollider || c is SphereCollider || c is CapsuleCollider || (c is MeshCollider && ((MeshCollider)(object)c).convex); }
+    private static bool Supported(Collider c) { return c is BoxCollider || c is SphereCollider || c is CapsuleCollider || (c is MeshCollider && ((MeshCollider)c).convex); }
     internal void Refresh() {
         // The held weapons are rechecked at most every 0.25 s, and colliders are rebuilt only when
         // the held pair changes.
