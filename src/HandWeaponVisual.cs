@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using Landfall.TABS;
 using UnityEngine;
 /// <summary>
 /// Draws a copy of the held weapon's meshes under the model, hides the originals with
@@ -10,7 +11,7 @@ internal sealed class HandWeaponVisual
 {
     sealed class Part { internal MeshRenderer Original; internal MeshRenderer Copy; internal Mesh Mesh; internal bool PriorForce; }
     sealed class Slot { internal Holdable Held; internal Transform Root; internal Part[] Parts; internal float Scale; internal bool Logged; }
-    readonly Landfall.TABS.Unit unit; readonly Transform model, head;
+    readonly Unit unit; readonly Transform model, head;
     /// <summary>
     /// Index 0 is the left hand and index 1 the right; each hand keeps its own copy.
     /// </summary>
@@ -22,7 +23,7 @@ internal sealed class HandWeaponVisual
     /// Tried in this order, so the smallest turn is tested first and the sign alternates.
     /// </summary>
     static readonly float[] angles = { 0, 20, -20, 40, -40, 65, -65, 90, -90, 120, -120 };
-    internal HandWeaponVisual(Landfall.TABS.Unit u, Transform model, Transform head, UmaModelPack p)
+    internal HandWeaponVisual(Unit u, Transform model, Transform head, UmaModelPack p)
     {
         unit = u; this.model = model; this.head = head;
         eligible = WeaponFitPolicy.Eligible(u.unitBlueprint.Entity.Name);
@@ -47,10 +48,10 @@ internal sealed class HandWeaponVisual
         // without a retry.
         if (s.Held == held) return s.Root != null;
         Release(s); s.Held = held;
-        var native_ = held.GetComponentsInChildren<Renderer>(true);
+        var heldRenderers = held.GetComponentsInChildren<Renderer>(true);
         // Weapons with an enabled skinned renderer are left as they are.
-        if (native_.Any(r => r is SkinnedMeshRenderer && r.enabled)) return false;
-        var renderers = native_.OfType<MeshRenderer>().Where(r => { var f = r.GetComponent<MeshFilter>(); return f != null && f.sharedMesh != null; }).ToArray();
+        if (heldRenderers.Any(r => r is SkinnedMeshRenderer && r.enabled)) return false;
+        var renderers = heldRenderers.OfType<MeshRenderer>().Where(r => { var f = r.GetComponent<MeshFilter>(); return f != null && f.sharedMesh != null; }).ToArray();
         if (renderers.Length == 0 || renderers.Length > 16) return false;
         var root = new GameObject("UmaHandWeaponVisual");
         // Kept inactive until Update has posed it.

@@ -25,19 +25,19 @@ internal sealed class NativeWeaponPlacement
     private readonly HashSet<Holdable> attempted = new HashSet<Holdable>();
     private readonly HashSet<string> reported = new HashSet<string>();
 
-    internal NativeWeaponPlacement(Unit u, Transform r, Transform h, Transform c, Transform i, UmaModelPack p)
+    internal NativeWeaponPlacement(Unit u, Transform root, Transform head, Transform chest, Transform hip, UmaModelPack p)
     {
         unit = u;
-        root = r;
-        head = h;
-        chest = c;
-        hip = i;
+        this.root = root;
+        this.head = head;
+        this.chest = chest;
+        this.hip = hip;
         // First throws if no mesh's node name starts with M_Face.
         UmaModelPack.Mesh face = p.Meshes.First(m => p.Nodes[m.Node].Name.StartsWith("M_Face", StringComparison.Ordinal));
         Bounds bounds = new Bounds(UmaVisualTemplate.V(face.Positions, 0), Vector3.zero);
-        for (int d = 3; d < face.Positions.Length; d += 3)
+        for (int i = 3; i < face.Positions.Length; i += 3)
         {
-            bounds.Encapsulate(UmaVisualTemplate.V(face.Positions, d));
+            bounds.Encapsulate(UmaVisualTemplate.V(face.Positions, i));
         }
         faceLocal = head.InverseTransformPoint(root.TransformPoint(bounds.center));
         // The face is treated as a sphere: its largest half-extent in world units, trimmed to 88%.
@@ -113,11 +113,11 @@ internal sealed class NativeWeaponPlacement
                 }
             }
             worst = Mathf.Max(worst, VisualOverlap(w, head.TransformPoint(faceLocal), faceRadius));
-            for (int f = 0; f < 3; f++)
+            for (int i = 0; i < 3; i++)
             {
                 // Three probes sit at the hip, the midpoint and the chest. Each has a radius of
                 // 8.5% of rest height, so a rest height of 1.2 gives 0.102.
-                worst = Mathf.Max(worst, VisualOverlap(w, Vector3.Lerp(hip.position, chest.position, f * 0.5f), restHeight * 0.085f));
+                worst = Mathf.Max(worst, VisualOverlap(w, Vector3.Lerp(hip.position, chest.position, i * 0.5f), restHeight * 0.085f));
             }
         }
         return worst;
@@ -240,9 +240,9 @@ internal sealed class NativeWeaponPlacement
                 // The shift is the mean offset over all grips. A single grip lands exactly, but
                 // two grips only land when the scaled span matches the palm span, and the next
                 // check rejects any remaining error over 0.01.
-                for (int s = 0; s < joints.Length; s++)
+                for (int i = 0; i < joints.Length; i++)
                 {
-                    shift += desired[s] - t.TransformPoint(joints[s].anchor);
+                    shift += desired[i] - t.TransformPoint(joints[i].anchor);
                 }
                 shift /= joints.Length;
                 if (!Finite(shift) || !WeaponPlacementPolicy.Physical(true, kinematic, supported, joints.Length, shift.magnitude, restHeight))
@@ -261,9 +261,9 @@ internal sealed class NativeWeaponPlacement
                 }
                 t.position = position + shift;
                 rb.position = t.position;
-                for (int n = 0; n < joints.Length; n++)
+                for (int i = 0; i < joints.Length; i++)
                 {
-                    ConfigurableJoint joint = joints[n];
+                    ConfigurableJoint joint = joints[i];
                     // With auto-configuration off, the anchor written next stays put and the joint
                     // holds the weapon exactly where it was moved.
                     joint.autoConfigureConnectedAnchor = false;
@@ -295,14 +295,14 @@ internal sealed class NativeWeaponPlacement
                 t.localScale = scale;
                 t.position = position;
                 rb.position = position;
-                for (int n = 0; n < joints.Length; n++)
+                for (int i = 0; i < joints.Length; i++)
                 {
                     // Auto-configuration is switched off while the saved anchor is written back,
                     // then restored to its earlier value, so the saved anchor is the one that
                     // stays in place.
-                    joints[n].autoConfigureConnectedAnchor = false;
-                    joints[n].connectedAnchor = old[n];
-                    joints[n].autoConfigureConnectedAnchor = auto[n];
+                    joints[i].autoConfigureConnectedAnchor = false;
+                    joints[i].connectedAnchor = old[i];
+                    joints[i].autoConfigureConnectedAnchor = auto[i];
                 }
                 Physics.SyncTransforms();
             }

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
+using Landfall.TABS;
 using UnityEngine;
 internal static class NativeWeaponSpawn
 {
@@ -12,10 +14,10 @@ internal static class NativeWeaponSpawn
     {
         // Single throws unless exactly one overload matches, so a changed signature fails at
         // install instead of patching the wrong method.
-        var target = System.Linq.Enumerable.Single(typeof(Landfall.TABS.UnitBlueprint).GetMethods(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic),
+        var target = typeof(UnitBlueprint).GetMethods(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic).Single(
             x=>x.Name=="SetWeapon" && x.ReturnType==typeof(Weapon) &&
               x.GetParameters().Length==8 &&
-              x.GetParameters()[0].ParameterType==typeof(Landfall.TABS.Unit) &&
+              x.GetParameters()[0].ParameterType==typeof(Unit) &&
               x.GetParameters()[2].ParameterType==typeof(GameObject) &&
               x.GetParameters()[4].ParameterType==typeof(HoldingHandler.HandType));
         var harmony = new Harmony("zalmelor.tabs.umachibi.nativeweapon");
@@ -27,13 +29,13 @@ internal static class NativeWeaponSpawn
         Debug.Log("UMA_NATIVE_WEAPON_SPAWN_HOOK_READY Oguri prefab prefix");
     }
 
-    private static void BeforeSetWeapon(Landfall.TABS.UnitBlueprint __instance,
-        Landfall.TABS.Unit __0, ref GameObject __2, HoldingHandler.HandType __4,
+    private static void BeforeSetWeapon(UnitBlueprint __instance,
+        Unit __0, ref GameObject __2, HoldingHandler.HandType __4,
         ref bool __state)
     {
         // Stays false unless the prefab is swapped, and the postfix logs the fit only then.
         __state=false;
-        if(__instance == null || !__instance.Entity.GUID.Equals(new Landfall.TABS.DatabaseID(0,196260109)) ||
+        if(__instance == null || !__instance.Entity.GUID.Equals(new DatabaseID(0,196260109)) ||
             __0==null || __2==null) return;
         float factor = NativeWeaponSpawnPolicy.Factor(196260109,__2.name,
             __4==HoldingHandler.HandType.Left);
@@ -77,13 +79,13 @@ internal static class NativeWeaponSpawn
         }
     }
 
-    private static void AfterSetWeapon(Landfall.TABS.UnitBlueprint __instance,
-        Landfall.TABS.Unit __0, HoldingHandler.HandType __4, Weapon __result, bool __state)
+    private static void AfterSetWeapon(UnitBlueprint __instance,
+        Unit __0, HoldingHandler.HandType __4, Weapon __result, bool __state)
     {
         try{
             // Tracking covers every roster character, not only the scaled one.
-            var managed=__instance!=null && System.Linq.Enumerable.Any(UmaRoster.Entries,
-                e=>__instance.Entity.GUID.Equals(new Landfall.TABS.DatabaseID(0,e.Id)));
+            var managed=__instance!=null && UmaRoster.Entries.Any(
+                e=>__instance.Entity.GUID.Equals(new DatabaseID(0,e.Id)));
             if(managed && __result!=null)
                 DirectHandWeapons.Track(__0,__result,__4==HoldingHandler.HandType.Left,true);
         }catch(Exception error){ Debug.LogWarning("UMA_DIRECT_WEAPON_FALLBACK "+error.Message); }

@@ -129,20 +129,19 @@ internal sealed class PrecisionRigMotion
         float a = Vector3.Distance(s, m), b = Vector3.Distance(m, e);
         Vector3 d = goal - s;
         if (d.sqrMagnitude < 1e-9f) return false;
-        float clamped;
-        if (!PrecisionRigPolicy.Solve(a, b, d.magnitude, out clamped, out float x, out float h)) return false;
+        if (!PrecisionRigPolicy.Solve(a, b, d.magnitude, out float clamped, out float x, out float h)) return false;
         d.Normalize();
-        Vector3 bendv = Vector3.ProjectOnPlane(l.NativeB.position - s, d);
-        if (bendv.sqrMagnitude < 1e-8f) bendv = Vector3.ProjectOnPlane(m - s, d);
-        if (bendv.sqrMagnitude < 1e-8f) return false;
-        Vector3 newMid = s + d * x + bendv.normalized * h;
-        Vector3 newElbowKnee = s + d * clamped;
+        Vector3 bend = Vector3.ProjectOnPlane(l.NativeB.position - s, d);
+        if (bend.sqrMagnitude < 1e-8f) bend = Vector3.ProjectOnPlane(m - s, d);
+        if (bend.sqrMagnitude < 1e-8f) return false;
+        Vector3 newMid = s + d * x + bend.normalized * h;
+        Vector3 newEnd = s + d * clamped;
         // The end bone's world rotation is saved and put back, so turning its parents does not
         // tilt the hand or foot.
-        var foot = l.C.rotation;
+        var endRotation = l.C.rotation;
         Aim(l.A, m - s, newMid - s, maxAngle);
-        Aim(l.B, l.C.position - l.B.position, newElbowKnee - l.B.position, maxAngle);
-        l.C.rotation = foot;
+        Aim(l.B, l.C.position - l.B.position, newEnd - l.B.position, maxAngle);
+        l.C.rotation = endRotation;
         return true;
     }
     /// <summary>

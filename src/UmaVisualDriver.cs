@@ -41,55 +41,56 @@ public sealed class UmaVisualDriver : MonoBehaviour
     internal void Bind(Unit u, UmaVisualTemplate t)
     {
         unit = u; id = u.unitBlueprint.Entity.GUID;
-        Transform n = null; SkinnedMeshRenderer smr = null;
+        Transform body = null; SkinnedMeshRenderer smr = null;
         // The first candidate whose renderer has a mesh wins. Any later candidate marks the rig
         // alternate, where anchors are matched by bone name instead of by transform path.
         foreach (string path in NativeRigPath.Candidates)
         {
-            Transform nest = u.transform.Find(path);
-            if (nest == null) continue;
-            SkinnedMeshRenderer candidate = nest.GetComponent<SkinnedMeshRenderer>();
+            Transform found = u.transform.Find(path);
+            if (found == null) continue;
+            SkinnedMeshRenderer candidate = found.GetComponent<SkinnedMeshRenderer>();
             if (candidate == null || candidate.sharedMesh == null) continue;
-            n = nest; smr = candidate;
+            body = found; smr = candidate;
             alternateNativeRig = path != NativeRigPath.Candidates[0];
             break;
         }
-        if (n == null) throw new InvalidOperationException("Native body missing (all known prefab paths)");
+        if (body == null) throw new InvalidOperationException("Native body missing (all known prefab paths)");
         if (alternateNativeRig)
             Debug.Log("UMA_NATIVE_ALTERNATE_BODY " + u.unitBlueprint.Entity.Name
-                + " root=" + u.gameObject.name + " body=" + n.name);
+                + " root=" + u.gameObject.name + " body=" + body.name);
         Transform[] bones = smr.bones; Matrix4x4[] bind = smr.sharedMesh.bindposes;
         nativeRig = new HashSet<Transform>(bones);
-        // Bindposes are indexed in parallel with bones, so bind[bind0[i]] relies on equal lengths.
+        // Bindposes are indexed in parallel with bones, so bind[bindIndex[i]] relies on equal
+        // lengths.
         if (bones.Length != bind.Length) throw new InvalidOperationException("Native bind count");
         target = new Transform[t.Pack.Anchors.Length]; source = new Transform[target.Length];
         correction = new Quaternion[target.Length];
-        int[] bind0 = new int[target.Length];
+        int[] bindIndex = new int[target.Length];
         for (int i = 0; i < target.Length; i++)
         {
             if (alternateNativeRig)
             {
-                bind0[i] = NativeRigPath.BoneIndex(t.Pack.Anchors[i].Path,
+                bindIndex[i] = NativeRigPath.BoneIndex(t.Pack.Anchors[i].Path,
                     bones.Select(b => b == null ? null : b.name).ToArray());
-                target[i] = bind0[i] < 0 ? null : bones[bind0[i]];
+                target[i] = bindIndex[i] < 0 ? null : bones[bindIndex[i]];
             }
             else
             {
                 target[i] = u.transform.Find(t.Pack.Anchors[i].Path);
-                bind0[i] = Array.IndexOf(bones, target[i]);
+                bindIndex[i] = Array.IndexOf(bones, target[i]);
             }
-            if (target[i] == null || bind0[i] < 0) throw new InvalidOperationException("Unmatched bone " + t.Pack.Anchors[i].Path);
+            if (target[i] == null || bindIndex[i] < 0) throw new InvalidOperationException("Unmatched bone " + t.Pack.Anchors[i].Path);
         }
         visual = Instantiate(t.Root, u.transform, false); visual.name = "UmaChibiVisual";
-        float mn = Single.PositiveInfinity, mx = Single.NegativeInfinity;
+        float minY = Single.PositiveInfinity, maxY = Single.NegativeInfinity;
         // Positions are packed x,y,z per vertex, so starting at 1 and stepping by 3 reads only y
         // values of skinned meshes.
-        foreach (var m in t.Pack.Meshes.Where(x => x.Skinned)) for (int i = 1; i < m.Positions.Length; i += 3) { mn = Mathf.Min(mn, m.Positions[i]); mx = Mathf.Max(mx, m.Positions[i]); }
-        Bounds rb = smr.sharedMesh.bounds;
+        foreach (var m in t.Pack.Meshes.Where(x => x.Skinned)) for (int i = 1; i < m.Positions.Length; i += 3) { minY = Mathf.Min(minY, m.Positions[i]); maxY = Mathf.Max(maxY, m.Positions[i]); }
+        Bounds bodyBounds = smr.sharedMesh.bounds;
         // Fits the model's height to the native mesh, corrected by the body's scale relative to
         // the unit root. For example, native height 2, model height 1.6 and ratio 1 give 1.25. A
         // degenerate extent gives NaN, infinity or a tiny value, which is rejected below.
-        float scale = rb.size.y / (mx - mn) * Mathf.Abs(n.lossyScale.y / u.transform.lossyScale.y);
+        float scale = bodyBounds.size.y / (maxY - minY) * Mathf.Abs(body.lossyScale.y / u.transform.lossyScale.y);
         if (Single.IsNaN(scale) || Single.IsInfinity(scale) || scale < .1f || scale > 5f) throw new InvalidOperationException("Unreasonable model scale");
         visual.transform.localScale = Vector3.one * scale;
         // ToDictionary throws on duplicate names, so every transform in the model must be uniquely
@@ -101,7 +102,7 @@ public sealed class UmaVisualDriver : MonoBehaviour
             // KeyNotFoundException.
             int node = t.Pack.Anchors[i].Node; source[i] = tr["n" + node + "_" + t.Pack.Nodes[node].Name];
             Quaternion sr = Quaternion.Inverse(visual.transform.rotation) * source[i].rotation;
-            Quaternion br = Quaternion.Inverse(u.transform.rotation) * n.rotation * bind[bind0[i]].inverse.rotation;
+            Quaternion br = Quaternion.Inverse(u.transform.rotation) * body.rotation * bind[bindIndex[i]].inverse.rotation;
             // Maps the native bone's bind rotation, relative to the unit root, onto the model
             // node's rest rotation relative to the visual. Live bone rotation times this
             // correction reproduces the model's rest pose at bind.
@@ -111,13 +112,13 @@ public sealed class UmaVisualDriver : MonoBehaviour
                 hip = target[i]; hipOffset = visual.transform.InverseTransformPoint(source[i].position);
                 // Column 3 of the inverse bindpose is the hip's bind position in mesh space, so
                 // this is the hip height above the native mesh's lowest point.
-                float verticalBias = bind[bind0[i]].inverse.GetColumn(3).y - rb.min.y;
-                Vector3 bias = n.TransformVector(Vector3.down * verticalBias)
-                    + visual.transform.TransformVector(Vector3.up * (hipOffset.y - mn));
+                float verticalBias = bind[bindIndex[i]].inverse.GetColumn(3).y - bodyBounds.min.y;
+                Vector3 bias = body.TransformVector(Vector3.down * verticalBias)
+                    + visual.transform.TransformVector(Vector3.up * (hipOffset.y - minY));
                 // The bias aligns the model's lowest vertex with the native mesh's lowest point
                 // instead of matching hip heights. It is stored in the hip's bind frame so
                 // Retarget can rotate it with the live hip.
-                hipBiasLocal = Quaternion.Inverse(n.rotation * bind[bind0[i]].inverse.rotation) * bias;
+                hipBiasLocal = Quaternion.Inverse(body.rotation * bind[bindIndex[i]].inverse.rotation) * bias;
             }
         }
         Renderer[] all = visual.GetComponentsInChildren<Renderer>(true);
