@@ -177,7 +177,7 @@ internal static class MiniRenderRuntime {
   var go=new GameObject(OutlinePrefix+unique);go.transform.SetParent(main.transform,false);Renderer result;
   var smr=main as SkinnedMeshRenderer;if(smr!=null){
    // Sharing bones and rootBone makes the outline skin to the same skeleton as the main mesh.
-   var real=go.AddComponent<SkinnedMeshRenderer>();real.sharedMesh=mesh;real.bones=smr.bones;real.rootBone=smr.rootBone;real.localBounds=smr.localBounds;real.updateWhenOffscreen=false;result=real;
+   var skinned=go.AddComponent<SkinnedMeshRenderer>();skinned.sharedMesh=mesh;skinned.bones=smr.bones;skinned.rootBone=smr.rootBone;skinned.localBounds=smr.localBounds;skinned.updateWhenOffscreen=false;result=skinned;
   } else {go.AddComponent<MeshFilter>().sharedMesh=mesh;result=go.AddComponent<MeshRenderer>();}
   result.sharedMaterial=mat;result.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;result.receiveShadows=false;return result;
  }

@@ -14,11 +14,11 @@ public static class NativeOutline {
  /// must hold the pack's SHA-256, exactly 4 entries with matching vertex counts, values in [0,1]
  /// and no trailing bytes, or this throws. A repeated node also throws in Add.
  /// </summary>
- public static Dictionary<int,float[]> Load(string pack,UmaModelPack p) {
-  var result=new Dictionary<int,float[]>();string path=Path.ChangeExtension(pack,".umaoutline");
+ public static Dictionary<int,float[]> Load(string packPath,UmaModelPack p) {
+  var result=new Dictionary<int,float[]>();string path=Path.ChangeExtension(packPath,".umaoutline");
   if(!File.Exists(path))return result;
-  using(var sha=SHA256.Create())using(var nodes=File.OpenRead(pack))using(var f=File.OpenRead(path))using(var r=new BinaryReader(f)){
-   if(new string(r.ReadChars(4))!="UOL1"||!r.ReadBytes(32).SequenceEqual(sha.ComputeHash(nodes)))throw new InvalidDataException("Outline model hash mismatch");
+  using(var sha=SHA256.Create())using(var packFile=File.OpenRead(packPath))using(var f=File.OpenRead(path))using(var r=new BinaryReader(f)){
+   if(new string(r.ReadChars(4))!="UOL1"||!r.ReadBytes(32).SequenceEqual(sha.ComputeHash(packFile)))throw new InvalidDataException("Outline model hash mismatch");
    int n=r.ReadInt32();if(n!=4)throw new InvalidDataException("Outline count");
    for(int i=0;i<n;i++) {
     int node=r.ReadInt32();int count=r.ReadInt32();var mesh=p.Meshes.SingleOrDefault(x=>x.Node==node);

@@ -12,7 +12,6 @@ internal sealed class PhysicalRigPilot {
     internal static bool EnabledFor(Unit u) { return enabled && u != null && u.unitBlueprint.Entity.Name == "Oguri Cap"; }
     internal static void Configure(string root) { enabled = File.Exists(Path.Combine(root, "physics_fit_pilot.enable")); if (enabled) Debug.LogWarning("UMA_PHYSICS_PILOT_OPT_IN only Oguri Cap, placement and kinematic bodies"); }
     readonly Unit unit;
-    readonly Transform visual;
     readonly Dictionary<string, Transform> modelNodes = new Dictionary<string, Transform>(), native = new Dictionary<string, Transform>();
     readonly HashSet<string> gates = new HashSet<string>();
     readonly List<Pose> snapshots = new List<Pose>();
@@ -37,7 +36,7 @@ internal sealed class PhysicalRigPilot {
         new[]{"Leg_Right","Thigh_R","Thigh_R","Knee_R"}, new[]{"Knee_Right","Knee_R","Knee_R","Ankle_R"}
     };
     internal PhysicalRigPilot(Unit u, UmaModelPack p, Transform[] source, Transform[] targets, Dictionary<string, Transform> nodes, Transform model) {
-        unit = u; visual = model;
+        unit = u;
         // source, targets and p.Anchors share indices. modelNodes holds replacement-model
         // transforms and native holds the original-rig transforms, both keyed by node name.
         for (int i = 0; i < p.Anchors.Length; i++) { string name = p.Nodes[p.Anchors[i].Node].Name; modelNodes[name] = source[i]; native[name] = targets[i]; }
