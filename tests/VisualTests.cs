@@ -146,7 +146,7 @@ public sealed class VisualTests
     public void OutlinesHideFarShowNearAndWidenWithDistance()
     {
         Unit u = Spawn(5);
-        Renderer[] outlines = u.transform.Find("UmaChibiVisual").GetComponentsInChildren<Renderer>(true).Where(r => r.name.StartsWith("UmaOutline_")).ToArray();
+        Renderer[] outlines = u.transform.Find("UmaChibiVisual").GetComponentsInChildren<Renderer>(true).Where(r => r.name.StartsWith(MiniRenderRuntime.OutlinePrefix)).ToArray();
         var shell = outlines.OfType<SkinnedMeshRenderer>().First();
         var cam = new GameObject("VisualTestsCamera").AddComponent<Camera>();
         try
